@@ -55,8 +55,9 @@ public class BrowserNativeHostTests
     [Fact]
     public void RefusesAnyOtherOrigin()
     {
+        var host = HostBesideStandIn();
         byte[] output;
-        Assert.Equal(1, Run(HostBesideStandIn(), Message("{}"), out output, "chrome-extension://abcdefghijklmnopabcdefghijklmnoq/"));
-        Assert.Equal(1, Run(HostBesideStandIn(), Message("{}"), out output));
+        Assert.Equal(1, Run(host, Message("{}"), out output, "chrome-extension://abcdefghijklmnopabcdefghijklmnoq/"));
+        Assert.Equal(1, Run(host, Message("{}"), out output));
     }
 }
