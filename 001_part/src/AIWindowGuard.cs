@@ -515,6 +515,7 @@ sealed partial class AiWindowGuard : IDisposable
                 lock (guard.sync) guard.taskbar.Add(message.LParam);
             else if (message.Msg == StopMessage)
             {
+                if (guard.shellRegistered) DeregisterShellHookWindow(Handle);
                 DestroyHandle();
                 Application.ExitThread();
                 return;
