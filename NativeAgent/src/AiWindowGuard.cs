@@ -173,8 +173,8 @@ sealed partial class AiWindowGuard : IDisposable
     /// </summary>
     void Observe(ManualResetEventSlim started)
     {
-        var objectHook = IntPtr.Zero;
-        var drawHook = IntPtr.Zero;
+        var foregroundHook = IntPtr.Zero;
+        var windowHook = IntPtr.Zero;
         // The delegate is kept alive until the hooks are removed, so native code never calls a
         // collected delegate.
         var callback = new WindowEvent(OnEvent);
@@ -185,10 +185,10 @@ sealed partial class AiWindowGuard : IDisposable
             shellMessage = RegisterWindowMessage("SHELLHOOK");
             shellRegistered = RegisterShellHookWindow(messages.Handle);
             foreground = Helper.GetForegroundWindow();
-            objectHook = SetWinEventHook(EventForeground, EventForeground, IntPtr.Zero, callback, 0, 0, 0);
-            drawHook = SetWinEventHook(EventCreate, EventLocationChange, IntPtr.Zero, callback, 0, 0, 0);
+            foregroundHook = SetWinEventHook(EventForeground, EventForeground, IntPtr.Zero, callback, 0, 0, 0);
+            windowHook = SetWinEventHook(EventCreate, EventLocationChange, IntPtr.Zero, callback, 0, 0, 0);
             // The constructor reads `ready` only after `started` is set.
-            ready = objectHook != IntPtr.Zero && drawHook != IntPtr.Zero;
+            ready = foregroundHook != IntPtr.Zero && windowHook != IntPtr.Zero;
             notified = true;
             started.Set();
             if (!ready) return;
@@ -204,8 +204,8 @@ sealed partial class AiWindowGuard : IDisposable
         }
         finally
         {
-            if (objectHook != IntPtr.Zero) UnhookWinEvent(objectHook);
-            if (drawHook != IntPtr.Zero) UnhookWinEvent(drawHook);
+            if (foregroundHook != IntPtr.Zero) UnhookWinEvent(foregroundHook);
+            if (windowHook != IntPtr.Zero) UnhookWinEvent(windowHook);
             if (messages != null && messages.Handle != IntPtr.Zero)
             {
                 if (shellRegistered) DeregisterShellHookWindow(messages.Handle);
