@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
@@ -71,10 +72,10 @@ sealed partial class AiWindowGuard : IDisposable
     readonly BackgroundDesktop work;
     readonly bool parks;
     readonly Thread observer;
-    readonly System.Collections.Generic.Dictionary<IntPtr, WindowState> windows = new System.Collections.Generic.Dictionary<IntPtr, WindowState>();
-    readonly System.Collections.Generic.HashSet<IntPtr> visible = new System.Collections.Generic.HashSet<IntPtr>();
-    readonly System.Collections.Generic.HashSet<IntPtr> taskbar = new System.Collections.Generic.HashSet<IntPtr>();
-    readonly System.Collections.Generic.HashSet<IntPtr> handedOff = new System.Collections.Generic.HashSet<IntPtr>();
+    readonly Dictionary<IntPtr, WindowState> windows = new Dictionary<IntPtr, WindowState>();
+    readonly HashSet<IntPtr> visible = new HashSet<IntPtr>();
+    readonly HashSet<IntPtr> taskbar = new HashSet<IntPtr>();
+    readonly HashSet<IntPtr> handedOff = new HashSet<IntPtr>();
     Events messages;
     int shellMessage;
     int foregroundChanges;
